@@ -26,6 +26,9 @@ namespace britevo.Plugin.ListiT.ProgressServer
         private const int OffscreenY = -32000;
 
         private static Process _browserProcess;
+        // Holds the timer that /close starts, which would otherwise be unreferenced and could be
+        // collected before it fires.
+        private static Timer _closeTimer;
         private static int _targetX;
         private static int _targetY;
         private static int _targetWidth;
@@ -167,7 +170,7 @@ namespace britevo.Plugin.ListiT.ProgressServer
                     WriteText(res, 200, "text/plain", "ok");
                     // Exit is delayed by 3500 ms so the closeSignal event and this "ok" reply can
                     // reach their clients before the process ends.
-                    new Timer(_ =>
+                    _closeTimer = new Timer(_ =>
                     {
                         try { listener.Stop(); } catch { }
                         Environment.Exit(0);
@@ -196,15 +199,20 @@ namespace britevo.Plugin.ListiT.ProgressServer
                 res.Headers["Cache-Control"] = "no-cache";
                 res.SendChunked = true;
                 List<string> snapshot;
-                lock (StateLock)
+                // The stream stays locked from joining Clients until the history is sent, so a
+                // broadcast to this page waits and comes after the replay instead of inside it.
+                lock (res)
                 {
-                    Clients.Add(res);
-                    snapshot = MessageHistory.ToList();
+                    lock (StateLock)
+                    {
+                        Clients.Add(res);
+                        snapshot = MessageHistory.ToList();
+                    }
+                    // An empty JSON object is sent first so the page gets an event at once, before
+                    // any history is replayed.
+                    WriteSseChunk(res, "{}");
+                    foreach (var msg in snapshot) WriteSseChunk(res, msg);
                 }
-                // An empty JSON object is sent first so the page gets an event at once, before any
-                // history is replayed.
-                WriteSseChunk(res, "{}");
-                foreach (var msg in snapshot) WriteSseChunk(res, msg);
             }
             catch
             {
@@ -222,9 +230,9 @@ namespace britevo.Plugin.ListiT.ProgressServer
                 if (MessageHistory.Count > MaxHistory) MessageHistory.RemoveAt(0);
                 snapshot = Clients.ToArray();
             }
-            // Writes happen outside the lock so one slow or dead client cannot block other
-            // requests. A client whose write throws is removed and closed, which is how closed
-            // pages leave the list.
+            // Writes happen outside StateLock so one slow or dead client cannot block other
+            // requests; WriteSseChunk locks each stream on its own. A client whose write throws
+            // is removed and closed, which is how closed pages leave the list.
             foreach (var client in snapshot)
             {
                 try { WriteSseChunk(client, json); }
@@ -239,8 +247,13 @@ namespace britevo.Plugin.ListiT.ProgressServer
         private static void WriteSseChunk(HttpListenerResponse res, string json)
         {
             byte[] chunk = Encoding.UTF8.GetBytes("data: " + json + "\n\n");
-            res.OutputStream.Write(chunk, 0, chunk.Length);
-            res.OutputStream.Flush();
+            // Updates handled at the same time on other threads write to the same stream; the
+            // lock keeps each event whole.
+            lock (res)
+            {
+                res.OutputStream.Write(chunk, 0, chunk.Length);
+                res.OutputStream.Flush();
+            }
         }
 
         private static string ReadBody(HttpListenerRequest req)

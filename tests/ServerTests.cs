@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -114,6 +116,29 @@ namespace britevo.Plugin.ListiT.ProgressServer.Tests
         }
 
         [Fact]
+        public async Task UpdatesPostedTogetherArriveWholeAndAfterTheReplay()
+        {
+            await StartServer();
+            string padding = new string('x', 20000);
+            Func<int, Task<string>> update = n => Post("update", $"{{\"n\":{n},\"message\":\"{padding}\"}}");
+            for (int n = 0; n < 300; n++) await update(n);
+
+            // These updates are broadcast while the new stream is still being sent the history.
+            var events = await OpenEvents();
+            var posts = Enumerable.Range(1000, 50).Select(update).ToList();
+            Assert.Equal("{}", await NextEvent(events));
+            var received = new List<int>();
+            for (int i = 0; i < 350; i++)
+            {
+                var data = JsonDocument.Parse(await NextEvent(events)).RootElement;
+                received.Add(data.GetProperty("n").GetInt32());
+            }
+            await Task.WhenAll(posts);
+            Assert.Equal(Enumerable.Range(0, 300), received.Take(300));
+            Assert.Equal(Enumerable.Range(1000, 50), received.Skip(300).OrderBy(n => n));
+        }
+
+        [Fact]
         public async Task LogoIsAPng()
         {
             await StartServer();
@@ -151,6 +176,9 @@ namespace britevo.Plugin.ListiT.ProgressServer.Tests
             Assert.Equal("ok", await Post("close"));
             Assert.Equal("{\"closeSignal\":true}", await NextEvent(events));
             Assert.Contains("\"done\":true", await Http.GetStringAsync(Base + "status"));
+            events.Dispose();
+            // Ten megabytes of updates after /close make the server collect garbage before it exits.
+            for (int i = 0; i < 10; i++) await Post("update", new string('x', 1000000));
             Assert.True(process.WaitForExit(10000));
             Assert.Equal(0, process.ExitCode);
         }
