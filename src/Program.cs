@@ -90,10 +90,9 @@ namespace britevo.Plugin.ListiT.ProgressServer
                 catch (HttpListenerException) { break; }
                 catch (ObjectDisposedException) { break; }
 
-                var localCtx = ctx;
                 // Each request runs on the thread pool because /events responses stay open;
                 // handling them inline would stall the accept loop.
-                ThreadPool.QueueUserWorkItem(_ => HandleRequest(localCtx, listener, title));
+                ThreadPool.QueueUserWorkItem(_ => HandleRequest(ctx, listener, title));
             }
 
             // Keeps the exit timer reachable for the whole loop. An unreferenced
@@ -174,7 +173,7 @@ namespace britevo.Plugin.ListiT.ProgressServer
                     {
                         try { listener.Stop(); } catch { }
                         Environment.Exit(0);
-                    }, null, 3500, -1);
+                    }, null, 3500, Timeout.Infinite);
                 }
                 else
                 {
@@ -323,8 +322,8 @@ namespace britevo.Plugin.ListiT.ProgressServer
             {
                 // Integer division of the primary screen size minus the window size. On a
                 // 1920x1080 screen this gives (660, 340).
-                _targetX = (GetSystemMetrics(SM_CXSCREEN) - 600) / 2;
-                _targetY = (GetSystemMetrics(SM_CYSCREEN) - 400) / 2;
+                _targetX = (GetSystemMetrics(SM_CXSCREEN) - _targetWidth) / 2;
+                _targetY = (GetSystemMetrics(SM_CYSCREEN) - _targetHeight) / 2;
             }
 
             string[] edgePaths =
