@@ -21,7 +21,7 @@ namespace britevo.Plugin.ListiT.ProgressServer
         private static bool _done;
         private static bool _cancelled;
         private const int MaxHistory = 1000;
-        private const string ActiveThemeResource = "ProgressPage.html";
+        private const string PageResourceName = "ProgressPage.html";
         private const int OffscreenX = -32000;
         private const int OffscreenY = -32000;
 
@@ -279,7 +279,7 @@ namespace britevo.Plugin.ListiT.ProgressServer
             // First throws when no resource with this name is embedded. The exception is caught in
             // HandleRequest, which closes the response.
             string resource = asm.GetManifestResourceNames()
-                .First(n => n.EndsWith(ActiveThemeResource, StringComparison.OrdinalIgnoreCase));
+                .First(n => n.EndsWith(PageResourceName, StringComparison.OrdinalIgnoreCase));
             using (Stream stream = asm.GetManifestResourceStream(resource))
             using (var reader = new StreamReader(stream, Encoding.UTF8))
             {
